@@ -20,6 +20,10 @@ namespace LostCause
         /// reserves codes from 200 up.
         /// </summary>
         private const byte EventSelfDestruct = 164;
+        /// <summary>
+        /// Custom event code for the crew give-up, carrying the seed for Start.
+        /// </summary>
+        private const byte EventGiveUp = 165;
 
         private static bool searched;
         private static bool eventsRegistered;
@@ -93,6 +97,16 @@ namespace LostCause
             StartSingle(player, seed);
         }
 
+        // Hela besättningen ger upp; övriga klienter får samma frö i ett event.
+        internal static void GiveUpLocal()
+        {
+            var seed = Random.Range(1, int.MaxValue);
+            if (SemiFunc.IsMultiplayer() && PhotonNetwork.InRoom)
+                PhotonNetwork.RaiseEvent(EventGiveUp, seed,
+                    new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
+            Start(seed);
+        }
+
         private static void StartSingle(PlayerAvatar player, int seed)
         {
             FindGuns();
@@ -105,6 +119,7 @@ namespace LostCause
 
         private static void OnEvent(EventData e)
         {
+            if (e.Code == EventGiveUp && e.CustomData is int crewSeed) { Start(crewSeed); return; }
             // Ignores other event codes and any payload that is not exactly {viewID, seed}.
             if (e.Code != EventSelfDestruct || !(e.CustomData is int[] d) || d.Length != 2) return;
             var view = PhotonView.Find(d[0]);
