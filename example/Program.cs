@@ -120,18 +120,18 @@ namespace LostCause.Example
                 new Vector3(0, -0.3f, 0), new Vector3(0.1f, 0.6f, 0.1f));
 
         // Föremålets prefab: ItemGun med mynning, mynningsflamma och skottljud, en kolv och en
-        // pipa (1 m tillsammans), och en inaktiv rem och ett dolt sikte som inte ska kopieras.
+        // pipa (0,8 m tillsammans), och en inaktiv rem och ett dolt sikte som inte ska kopieras.
         private static GameObject Gun(string name)
         {
             var root = new GameObject(name).transform;
             var gun = root.gameObject.AddComponent<ItemGun>();
-            gun.gunMuzzle = Child(root, "Muzzle", new Vector3(0, 0.04f, 0.6f));
+            gun.gunMuzzle = Child(root, "Muzzle", new Vector3(0, 0.04f, 0.4f));
             gun.muzzleFlashPrefab = new GameObject("Muzzle Flash");
             gun.muzzleFlashPrefab.AddComponent<ItemGunMuzzleFlash>();
             gun.soundShoot = new Sound();
             gun.soundShootGlobal = new Sound();
             Mesh(Child(root, "Stock", new Vector3(0, 0, -0.15f)), Vector3.zero, new Vector3(0.08f, 0.16f, 0.5f));
-            Mesh(Child(root, "Barrel", new Vector3(0, 0.04f, 0.3f)), Vector3.zero, new Vector3(0.05f, 0.05f, 0.6f));
+            Mesh(Child(root, "Barrel", new Vector3(0, 0.04f, 0.2f)), Vector3.zero, new Vector3(0.05f, 0.05f, 0.4f));
             Mesh(Child(root, "Strap", new Vector3(0, -0.1f, 0)), Vector3.zero, new Vector3(0.02f, 0.02f, 2f)).gameObject.SetActive(false);
             Mesh(Child(root, "Sight", new Vector3(0, 0.1f, 0)), Vector3.zero, new Vector3(0.02f, 0.02f, 2f)).enabled = false;
             return root.gameObject;
