@@ -11,8 +11,7 @@ namespace LostCause
     internal static class GiveUpSequence
     {
         /// <summary>
-        /// GiveUpGun.Init and Place use the literal 2.6f for this same lead time, so change all
-        /// three together.
+        /// How long before its shot a gun appears; Start, StartSingle and GiveUpGun all count from it.
         /// </summary>
         internal const float TurnSeconds = 2.6f;
         /// <summary>
@@ -244,7 +243,7 @@ namespace LostCause
             shootAt = shotTime;
             // The gun becomes visible 2.6 s before the shot; Start and StartSingle count their
             // delays to match.
-            started = shotTime - 2.6f;
+            started = shotTime - GiveUpSequence.TurnSeconds;
             // Hidden until started; LateUpdate shows it.
             if (gunPrefab != null) { BuildModel(); model.gameObject.SetActive(false); }
         }
@@ -368,7 +367,7 @@ namespace LostCause
             raise = 1f - (1f - raise) * (1f - raise);
             // 0 when the gun appears, 1 at the shot. Shake amplitude grows from 0.006 to 0.021 and
             // stops at the shot.
-            var dread = Mathf.Clamp01(1f - (shootAt - Time.time) / (2.6f));
+            var dread = Mathf.Clamp01(1f - (shootAt - Time.time) / GiveUpSequence.TurnSeconds);
             var shake = shot ? Vector3.zero
                 : new Vector3(Mathf.PerlinNoise(Time.time * 9f, 0.3f) - 0.5f,
                     Mathf.PerlinNoise(RaiseSeconds, Time.time * 9f) - 0.5f, 0f)
