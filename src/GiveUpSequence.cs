@@ -54,19 +54,19 @@ namespace LostCause
 
             // First shot 4.1 s from now; its gun appears at shot minus 2.6, so 1.5 s from now.
             // Time.time is local, so each client counts from its own call.
-            var now = Time.time + 1.5f + TurnSeconds;
-            var lastShot = now;
+            var nextShot = Time.time + 1.5f + TurnSeconds;
+            var lastShot = nextShot;
             foreach (var player in players)
             {
                 // With no guns no value is drawn here, so the gaps that follow come from different
                 // draws than on a client that found guns.
                 var gun = guns.Count > 0 ? guns[rand.Next(guns.Count)] : null;
                 var go = new GameObject("LostCause Gun");
-                go.AddComponent<GiveUpGun>().Init(player, gun, now, rand.Next());
-                lastShot = now;
+                go.AddComponent<GiveUpGun>().Init(player, gun, nextShot, rand.Next());
+                lastShot = nextShot;
                 // Gaps of 3.6 to 5.6 s. A gun lives until 1.2 s after its shot and the next
                 // appears 2.6 s before its own, so with a 3.6 s gap two guns overlap by 0.2 s.
-                now += 3.6f + (float)rand.NextDouble() * 2f;
+                nextShot += 3.6f + (float)rand.NextDouble() * 2f;
             }
             // With no living players this is Time.time + 4.1 and no gun is created.
             return lastShot;
@@ -370,7 +370,7 @@ namespace LostCause
             var dread = Mathf.Clamp01(1f - (shootAt - Time.time) / GiveUpSequence.TurnSeconds);
             var shake = shot ? Vector3.zero
                 : new Vector3(Mathf.PerlinNoise(Time.time * 9f, 0.3f) - 0.5f,
-                    Mathf.PerlinNoise(RaiseSeconds, Time.time * 9f) - 0.5f, 0f)
+                    Mathf.PerlinNoise(0.7f, Time.time * 9f) - 0.5f, 0f)
                   * (0.006f + 0.015f * dread);
 
             var length = Plugin.GunLength.Value;
@@ -560,7 +560,7 @@ namespace LostCause
             if (SemiFunc.IsMasterClientOrSingleplayer())
             {
                 var forward = BodyForward();
-                var away = (Vector3.up * 1f - forward * 0.55f).normalized;
+                var away = (Vector3.up - forward * 0.55f).normalized;
                 new GameObject("LostCause Head Launch").AddComponent<HeadLauncher>().Init(player, away);
             }
         }
@@ -585,7 +585,7 @@ namespace LostCause
             // Bounds in the model's local space before its scale is set, the same unscaled space
             // as muzzleLocalPosition, so center can be used for the barrel direction.
             Bounds b = default;
-            bool first = false;
+            bool found = false;
             foreach (var f in model.GetComponentsInChildren<MeshFilter>(true))
             {
                 var mesh = f.sharedMesh.bounds;
@@ -595,12 +595,12 @@ namespace LostCause
                     // Bits 0, 1 and 2 of i choose the sign on x, y and z, giving all 8 corners.
                     var corner = m.MultiplyPoint3x4(mesh.center + Vector3.Scale(mesh.extents,
                         new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1)));
-                    if (first) b.Encapsulate(corner); else { b = new Bounds(corner, Vector3.zero); first = true; }
+                    if (found) b.Encapsulate(corner); else { b = new Bounds(corner, Vector3.zero); found = true; }
                 }
             }
             center = b.center;
             // 0 when the model has no meshes; BuildModel then keeps scale 1.
-            return first ? Mathf.Max(b.size.x, b.size.y, b.size.z) : 0f;
+            return found ? Mathf.Max(b.size.x, b.size.y, b.size.z) : 0f;
         }
 
         private static Vector3 Divide(Vector3 a, Vector3 b) =>
