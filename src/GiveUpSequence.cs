@@ -518,8 +518,8 @@ namespace LostCause
         {
             var head = player.PlayerVisionTarget != null ? player.PlayerVisionTarget.VisionTransform : null;
             var eye = head != null ? head.position : player.transform.position + Vector3.up * 1.4f;
-            var ego = player.transform;
-            var camPosition = eye + ego.forward * 1.9f + ego.right * 0.8f + Vector3.up * 0.25f;
+            var body = player.transform;
+            var camPosition = eye + body.forward * 1.9f + body.right * 0.8f + Vector3.up * 0.25f;
             var ray = camPosition - eye;
             // Pulls the camera in front of blocking Default-layer geometry, 0.1 m short of the hit
             // and never closer than 0.4 m.
