@@ -52,11 +52,9 @@ namespace Photon.Pun
         public static LoadBalancingClient NetworkingClient;
         public static bool InRoom;
         public static bool IsMasterClient;
-        public static readonly System.Collections.Generic.List<EventData> Sent = new System.Collections.Generic.List<EventData>();
 
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
-            Sent.Add(new EventData { Code = eventCode, CustomData = eventContent });
             var content = eventContent is int[] values ? "{" + string.Join(", ", values) + "}" : eventContent;
             Debug.Log($"Photon skickar event {eventCode} {content} till {raiseEventOptions.Receivers}");
             return InRoom;
